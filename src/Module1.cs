@@ -24,12 +24,6 @@ internal unsafe partial class Module1 {
     [DllImport("user32.dll", SetLastError=true, CallingConvention=CallingConvention.StdCall, EntryPoint="SetWindowLongW")] [MethodImpl(MethodImplOptions.Unmanaged)] [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int SetWindowLongW(HWND__* hWnd, int nIndex, int dwNewLong);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void DestructDigitalSignaturesInterop(DigitalSignaturesInterop* signatures);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)] [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern DigitalSignaturesInterop* ConstructDigitalSignaturesInterop(DigitalSignaturesInterop* signatures, char* title, char* msg);
-
     internal static unsafe string WcharToString(char* value)
     {
         // The input must be a null-terminated UTF-16 string; a null pointer yields an empty
@@ -645,7 +639,7 @@ internal unsafe partial class Module1 {
                 refHandle.Target = (ManagedDigitalSignatureRef)handle;
                 // Init runs only when a proxy came back; if creation failed, digitalSignaturesRef
                 // keeps its previous target and the exception is only traced, not rethrown.
-                SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).Init(signature->m_spCompositeViewer, signature->m_spDOC);
+                SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).Init(signature->m_title, signature->m_msg);
             }
         }
         catch (Exception all)
@@ -672,7 +666,7 @@ internal unsafe partial class Module1 {
     {
         try
         {
-            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, parentHwnd, resign);
+            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, new IntPtr(parentHwnd), resign);
             // After signing, the validity flag is copied from the signing reference to the
             // validation reference, so later GetSignatureValid and validation calls through
             // validationRef see the result of this signing.
@@ -693,7 +687,7 @@ internal unsafe partial class Module1 {
             UnmanageDigitalSignature(signature);
             ManageDigitalSignature(signature);
 
-            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, parentHwnd, resign);
+            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, new IntPtr(parentHwnd), resign);
             SignaturesRef(new IntPtr(signature->validationRef)).SetSignatureValid(SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).GetSignatureValid());
             return retval;
         }
@@ -717,12 +711,12 @@ internal unsafe partial class Module1 {
 
     internal static unsafe int DisplayExistingCertificate(ManagedDigitalSignature* signature, HWND__* parentHwnd)
     {
-        return SignaturesRef(new IntPtr(signature->validationRef)).DisplayExistingCertificate(parentHwnd);
+        return SignaturesRef(new IntPtr(signature->validationRef)).DisplayExistingCertificate(new IntPtr(parentHwnd));
     }
 
     internal static unsafe int DisplayPackageCertificate(ManagedDigitalSignature* signature, char* zfilename, HWND__* parentHwnd)
     {
-        return SignaturesRef(new IntPtr(signature->validationRef)).DisplayPackageCertificate(zfilename, parentHwnd);
+        return SignaturesRef(new IntPtr(signature->validationRef)).DisplayPackageCertificate(zfilename, new IntPtr(parentHwnd));
     }
 
     internal static unsafe int GetCertificate(ManagedDigitalSignature* signature, char* zfilename)
@@ -763,7 +757,7 @@ internal unsafe partial class Module1 {
                 ManageDigitalSignature(signature);
             }
 
-            return SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).CertSelectAndStore(parentHwnd);
+            return SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).CertSelectAndStore(new IntPtr(parentHwnd));
         }
         catch (Exception all)
         {
@@ -777,7 +771,7 @@ internal unsafe partial class Module1 {
             UnmanageDigitalSignature(signature);
             ManageDigitalSignature(signature);
 
-            return SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).CertSelectAndStore(parentHwnd);
+            return SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).CertSelectAndStore(new IntPtr(parentHwnd));
         }
         catch (Exception all)
         {
@@ -790,7 +784,7 @@ internal unsafe partial class Module1 {
 
     internal static unsafe IDesignReviewDigitalSignatures* CreateDigitalSignatures(char* title, char* msg)
     {
-        DigitalSignaturesInterop* pImpl = (DigitalSignaturesInterop*)@new(8u);
+        DigitalSignaturesInterop* pImpl = (DigitalSignaturesInterop*)@new((uint)sizeof(DigitalSignaturesInterop));
         bool constructed = false;
         DigitalSignaturesInterop* result;
         try
