@@ -35,6 +35,12 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 	unsafe public void Init(Char* title, Char* msg)
 	{
+		Init(new string(title), new string(msg));
+	}
+
+	// The title and message cross into the signing domain as strings
+	public void Init(string title, string msg)
+	{
 		TextWriterTraceListener newListener = new TextWriterTraceListener(System.Console.Out);
 		mListener = newListener;
 
@@ -48,8 +54,8 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 		Trace.Indent();
 		Trace.WriteLine("wPackage constructor");
 
-		m_title = new string(title);
-		m_msg = new string(msg);
+		m_title = title;
+		m_msg = msg;
 		m_signatureValid = false;
 	}
 
@@ -78,8 +84,13 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	// Sign all the parts of the package
 	unsafe public int SignPackage(Char* zfilename, IntPtr parentHwnd, bool resign)
 	{
+		return SignPackage(new string(zfilename), parentHwnd, resign);
+	}
+
+	// The file name crosses into the signing domain as a string
+	public int SignPackage(string filename, IntPtr parentHwnd, bool resign)
+	{
 		Trace.WriteLine("Opening Package");
-		string filename = new string(zfilename);
 		ZipPackage package = null;
 
 		// First open package
@@ -615,7 +626,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	public int _processValidationErrorFlag(Enum flags)
 	{
 
-		int errorFlags = (int)(X509ChainStatusFlags)flags;
+		int errorFlags = 0;
 		X509ChainStatusFlags sflags = (X509ChainStatusFlags)flags;
 		if ((sflags & X509ChainStatusFlags.UntrustedRoot) == X509ChainStatusFlags.UntrustedRoot)
 		{

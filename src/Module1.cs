@@ -639,7 +639,7 @@ internal unsafe partial class Module1 {
                 refHandle.Target = (ManagedDigitalSignatureRef)handle;
                 // Init runs only when a proxy came back; if creation failed, digitalSignaturesRef
                 // keeps its previous target and the exception is only traced, not rethrown.
-                SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).Init(signature->m_title, signature->m_msg);
+                SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).Init(WcharToString(signature->m_title), WcharToString(signature->m_msg));
             }
         }
         catch (Exception all)
@@ -666,7 +666,7 @@ internal unsafe partial class Module1 {
     {
         try
         {
-            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, new IntPtr(parentHwnd), resign);
+            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(WcharToString(zfilename), new IntPtr(parentHwnd), resign);
             // After signing, the validity flag is copied from the signing reference to the
             // validation reference, so later GetSignatureValid and validation calls through
             // validationRef see the result of this signing.
@@ -687,7 +687,7 @@ internal unsafe partial class Module1 {
             UnmanageDigitalSignature(signature);
             ManageDigitalSignature(signature);
 
-            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(zfilename, new IntPtr(parentHwnd), resign);
+            int retval = SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).SignPackage(WcharToString(zfilename), new IntPtr(parentHwnd), resign);
             SignaturesRef(new IntPtr(signature->validationRef)).SetSignatureValid(SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).GetSignatureValid());
             return retval;
         }
