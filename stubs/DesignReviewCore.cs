@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
+using System.Xml;
 
 namespace DesignReviewCore
 {
@@ -158,9 +159,9 @@ namespace DesignReviewCore
 
         public void SaveRibbonState(string file)
         {
-            using (FileStream stream = File.Create(file))
+            using (XmlWriter writer = XmlWriter.Create(file, new XmlWriterSettings { Indent = true }))
             {
-                new DataContractSerializer(typeof(RibbonState)).WriteObject(stream, State);
+                new DataContractSerializer(typeof(RibbonState)).WriteObject(writer, State);
             }
         }
 
