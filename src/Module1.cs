@@ -616,8 +616,9 @@ internal unsafe partial class Module1 {
 
         try
         {
-            // The resolve handler is added on every call, so each re-manage after a failure adds
-            // another subscription to the current domain's AssemblyResolve.
+            // The resolve handler is removed before it is added, so each re-manage after a failure
+            // leaves one subscription to the current domain's AssemblyResolve.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ManagedDigitalSignatureRef.CurrentDomain_AssemblyResolve);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ManagedDigitalSignatureRef.CurrentDomain_AssemblyResolve);
         }
         catch (Exception all)
