@@ -140,6 +140,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 		int hr = 0;
 		ZipPackage package = null;
 		string filename = new string(zfilename);
+		m_signatureValid = false;
 		try
 		{
 			Trace.WriteLine("ValidatePackageSignature, opening package");
