@@ -253,24 +253,24 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 				Trace.WriteLine("ZipPackage exception: closing package");
 				package.Close();
 			}
-			Trace.WriteLine("ZipPackage exception {0}", ex.Message);
+			Trace.WriteLine("ZipPackage exception " + ex.Message);
 			return -4;//S_CANTOPEN;
-		}
-
-		// Are all the signed parts accounted for?
-		int numParts = 0;
-		IEnumerator<PackagePart> packageParts = package.GetParts().GetEnumerator();
-		if (packageParts.MoveNext())
-		{
-			do
-			{
-				numParts++;
-			}
-			while (packageParts.MoveNext());
 		}
 
 		try
 		{
+			// Are all the signed parts accounted for?
+			int numParts = 0;
+			IEnumerator<PackagePart> packageParts = package.GetParts().GetEnumerator();
+			if (packageParts.MoveNext())
+			{
+				do
+				{
+					numParts++;
+				}
+				while (packageParts.MoveNext());
+			}
+
 			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager((Package)package);
 
 			Trace.WriteLine("Checking if signed");
@@ -392,7 +392,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("ZipPackage exception {0}", ex.Message);
+			Trace.WriteLine("ZipPackage exception " + ex.Message);
 			return -4;//S_CANTOPEN;
 		}
 
