@@ -144,70 +144,70 @@ internal unsafe partial class Module1 {
     {
         // Unlike the other menu browser calls, the target is not checked for null here, so this
         // call requires the bridge to be set.
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        ((DesignReviewMenuBrowserBridge)barHandle.Target).SetViewer(viewer);
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        ((DesignReviewMenuBrowserBridge)browserHandle.Target).SetViewer(viewer);
     }
 
     internal static unsafe void EnableMenuItem(DesignReviewMenuBrowserImpl* browser, char* id, [MarshalAs(UnmanagedType.U1)] bool enabled)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).EnableMenuItem(new string(id), enabled);
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).EnableMenuItem(new string(id), enabled);
         }
     }
 
     internal static unsafe void ShowMenuItem(DesignReviewMenuBrowserImpl* browser, char* id, [MarshalAs(UnmanagedType.U1)] bool visible)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).ShowMenuItem(new string(id), visible);
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).ShowMenuItem(new string(id), visible);
         }
     }
 
     internal static unsafe void BeginUpdateRecentDocument(DesignReviewMenuBrowserImpl* browser)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).BeginUpdateRecentDocument();
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).BeginUpdateRecentDocument();
         }
     }
 
     internal static unsafe void AddRecentDocument(DesignReviewMenuBrowserImpl* browser, char* path, [MarshalAs(UnmanagedType.U1)] bool isOpening)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).AddRecentDocument(new string(path), isOpening);
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).AddRecentDocument(new string(path), isOpening);
         }
     }
 
     internal static unsafe void EndUpdateRecentDocument(DesignReviewMenuBrowserImpl* browser)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).EndUpdateRecentDocument();
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).EndUpdateRecentDocument();
         }
     }
 
     internal static unsafe void ShowAppButtonTooltip(DesignReviewMenuBrowserImpl* browser)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).ShowAppButtonTooltip();
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).ShowAppButtonTooltip();
         }
     }
 
     internal static unsafe void CloseAppButtonTooltip(DesignReviewMenuBrowserImpl* browser)
     {
-        GCHandle barHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
-        if (barHandle.Target != null)
+        GCHandle browserHandle = GCHandle.FromIntPtr(new IntPtr(browser->menuBrowserBridge));
+        if (browserHandle.Target != null)
         {
-            ((DesignReviewMenuBrowserBridge)barHandle.Target).CloseAppButtonTooltip();
+            ((DesignReviewMenuBrowserBridge)browserHandle.Target).CloseAppButtonTooltip();
         }
     }
 
