@@ -590,14 +590,14 @@ internal unsafe partial class Module1 {
 
     internal static unsafe void ManageDigitalSignature(ManagedDigitalSignature* signature)
     {
-        string assemblyLocation = Assembly.GetExecutingAssembly().FullName;
-        Trace.WriteLine(assemblyLocation);
+        string assemblyName = Assembly.GetExecutingAssembly().FullName;
+        Trace.WriteLine(assemblyName);
 
         // Evidence starts from the current domain's evidence, then the assembly name and the
         // MyComputer zone are added, so the new domain is created with the same evidence plus
         // these two.
         Evidence evidence = new Evidence(AppDomain.CurrentDomain.Evidence);
-        evidence.AddAssembly(assemblyLocation);
+        evidence.AddAssembly(assemblyName);
         evidence.AddHost(new Zone(SecurityZone.MyComputer));
 
         AppDomainSetup setupInfo = new AppDomainSetup();
@@ -632,12 +632,12 @@ internal unsafe partial class Module1 {
             // The instance is created inside the separate domain, so the returned object is a
             // remoting proxy and every call on it crosses the domain boundary; once the domain is
             // unloaded, calls through it throw.
-            object handle = domain.CreateInstanceAndUnwrap(assemblyLocation, typeof(ManagedDigitalSignatureRef).FullName);
+            object proxy = domain.CreateInstanceAndUnwrap(assemblyName, typeof(ManagedDigitalSignatureRef).FullName);
 
-            if (handle != null)
+            if (proxy != null)
             {
                 GCHandle refHandle = GCHandle.FromIntPtr(new IntPtr(signature->digitalSignaturesRef));
-                refHandle.Target = (ManagedDigitalSignatureRef)handle;
+                refHandle.Target = (ManagedDigitalSignatureRef)proxy;
                 // Init runs only when a proxy came back; if creation failed, digitalSignaturesRef
                 // keeps its previous target and the exception is only traced, not rethrown.
                 SignaturesRef(new IntPtr(signature->digitalSignaturesRef)).Init(WcharToString(signature->m_title), WcharToString(signature->m_msg));
