@@ -41,11 +41,10 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 	// The title and message cross into the signing domain as strings
 	public void Init(string title, string msg)
 	{
-		TextWriterTraceListener newListener = new TextWriterTraceListener(System.Console.Out);
-		mListener = newListener;
+		mListener = new TextWriterTraceListener(System.Console.Out);
 
 		// Add the trace listener to the collection. 
-		Trace.Listeners.Add(newListener);
+		Trace.Listeners.Add(mListener);
 
 		// Set the AutoFlush property to true; this is the equivalent 
 		// of calling the Flush method after every write. 
@@ -157,7 +156,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 		try
 		{
-			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager((Package)package);
+			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
 
 			Trace.WriteLine("Checking if signed");
 			if (manager.IsSigned == false)
@@ -271,7 +270,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 				while (packageParts.MoveNext());
 			}
 
-			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager((Package)package);
+			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
 
 			Trace.WriteLine("Checking if signed");
 			if (manager.IsSigned == false)
@@ -398,7 +397,7 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 
 		try
 		{
-			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager((Package)package);
+			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
 			ReadOnlyCollection<PackageDigitalSignature> collection = manager.Signatures;
 
 			if (collection != null && collection.Count > 0)

@@ -601,7 +601,7 @@ internal unsafe partial class Module1 {
         evidence.AddHost(new Zone(SecurityZone.MyComputer));
 
         AppDomainSetup setupInfo = new AppDomainSetup();
-        setupInfo.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.ToString();
+        setupInfo.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
         // The private bin path is this assembly's folder, so the new domain can load this assembly
         // and its dependencies from there.
         setupInfo.PrivateBinPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
