@@ -261,13 +261,9 @@ public partial class ManagedDigitalSignatureRef : MarshalByRefObject, IDisposabl
 			// Are all the signed parts accounted for?
 			int numParts = 0;
 			IEnumerator<PackagePart> packageParts = package.GetParts().GetEnumerator();
-			if (packageParts.MoveNext())
+			while (packageParts.MoveNext())
 			{
-				do
-				{
-					numParts++;
-				}
-				while (packageParts.MoveNext());
+				numParts++;
 			}
 
 			PackageDigitalSignatureManager manager = new PackageDigitalSignatureManager(package);
